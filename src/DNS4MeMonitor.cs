@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -12,9 +13,9 @@ namespace HTTPProxy
 		private static BackgroundWorker worker;
 		private String hostsFilePath;
 		private String extrasFilePath;
-		private String zoneUpdateApi = "https://dns4me.net/user/update_zone_api/YOUR_ZONE_API_KEY";
-		private String getHostsFileVersionApi = "https://dns4me.net/api/v2/get_hosts_file_version/YOUR_HOSTS_API_KEY";
-		private String getHostsFileApi = "https://dns4me.net/api/v2/get_hosts/hosts/YOUR_HOSTS_API_KEY";
+		private String zoneUpdateApi = ConfigurationManager.AppSettings["ZoneUpdateApi"];
+		private String getHostsFileVersionApi = ConfigurationManager.AppSettings["GetHostsFileVersionApi"];
+		private String getHostsFileApi = ConfigurationManager.AppSettings["GetHostsFileApi"];
 		private String hostsVersionId = "# hosts version ";
 		private String extrasVersionId = "# extras version ";
 		private String currentPublicAddress;
@@ -146,7 +147,7 @@ namespace HTTPProxy
 			WebResponse response = null;
 			try
 			{
-				WebRequest request = WebRequest.Create("http://checkip.dyndns.org/");
+				WebRequest request = WebRequest.Create(ConfigurationManager.AppSettings["PublicIPAddressApi"]);
 				request.Timeout = 30000;
 				response = request.GetResponse();
 

@@ -167,7 +167,7 @@ namespace HTTPProxy
 										String[] rangeElements = rangeToken.Trim().Split( new Char[] {'-'});
 										try
 										{
-											if( rangeElements.Length == 2)
+											if( rangeElements.Length == 2  &&  !String.IsNullOrWhiteSpace( rangeElements[1]))
 											{
 												request.AddRange( setTokens[0], Int32.Parse( rangeElements[0].Trim()), Int32.Parse( rangeElements[1].Trim()));
 											}
@@ -236,9 +236,16 @@ namespace HTTPProxy
 							HttpWebResponse response = webException.Response as HttpWebResponse;
 							if( response != null)
 							{
-								processHeadersFromDestination( response, networkStream, clientSpec.ClientNumber, 
+								Boolean isChunked = processHeadersFromDestination( response, networkStream, clientSpec.ClientNumber, 
 									((Int32) response.StatusCode) + " " + response.StatusDescription);
-								processResponseData( response.GetResponseStream(), networkStream, clientSpec.ClientNumber);
+								if( !isChunked)
+								{
+									processResponseData( response.GetResponseStream(), networkStream, clientSpec.ClientNumber);
+								}
+								else
+								{
+									processChunkedResponseData( response.GetResponseStream(), networkStream, clientSpec.ClientNumber);
+								}
 							}
 							else if( webException.Status == WebExceptionStatus.Timeout)
 							{
@@ -312,7 +319,7 @@ namespace HTTPProxy
 			Collection<Byte[]> respondData = new Collection<Byte[]>();
 			if( errorResponse == null)
 			{
-				respondData.Add( Encoding.ASCII.GetBytes( "HTTP/1.0 200 OK"));
+				respondData.Add( Encoding.ASCII.GetBytes( "HTTP/1.0 " + ((Int32) response.StatusCode) + " " + response.StatusDescription));
 			}
 			else
 			{
