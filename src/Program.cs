@@ -32,13 +32,10 @@ namespace HTTPProxy
 			}
 		}
 
-		// The proxy's own log
+		// The proxy's own log, written only when LogPath is set (Logger.Write checks it)
 		public static void Log( String message)
 		{
-			if( LogPath != null)
-			{
-				Log( Logger.Instance( Logger.ProxyName), message);
-			}
+			Log( Logger.Instance( Logger.ProxyName), message);
 		}
 
 		public static void Main( String[] args)
