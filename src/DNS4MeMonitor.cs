@@ -308,6 +308,10 @@ namespace HTTPProxy
 				newVersion = null;
 				return false;
 			}
+			finally
+			{
+				client.Dispose();
+			}
 		}
 
 		private Boolean hasExtrasChanged( String oldVersion, out String newVersion)
@@ -330,6 +334,10 @@ namespace HTTPProxy
 				Console.WriteLine( Program.TimeText + " DNS Monitor: Failed to get new hosts file - " + e.Message);
 				Program.Log( logger, "DNS4Me Monitor web client failed to get new hosts file - " + e.Message);
 				return null;
+			}
+			finally
+			{
+				client.Dispose();
 			}
 		}
 

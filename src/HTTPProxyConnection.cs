@@ -14,6 +14,7 @@ namespace HTTPProxy
 	public class HTTPProxyConnection
 	{
 		private BackgroundWorker clientWorker;
+		private ClientSpec clientSpec;
 
 		public HTTPProxyConnection()
 		{
@@ -30,6 +31,7 @@ namespace HTTPProxy
 		public void Start( ClientSpec clientSpec)
 		{
 			Console.WriteLine( Program.TimeText + " HTTP Proxy: Client " + clientSpec.ClientNumber + " starting client thread");
+			this.clientSpec = clientSpec;
 			clientWorker = new BackgroundWorker();
 			clientWorker.DoWork += new DoWorkEventHandler(connectionWorkerDoWork);
 			clientWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(connectionWorkerCompleted);
@@ -73,7 +75,7 @@ namespace HTTPProxy
 					Program.Log( "HTTP Proxy: Client " + clientSpec.ClientNumber + " " + exception.Message);
 					Console.WriteLine( Program.TimeText + " HTTP Proxy: Client " + clientSpec.ClientNumber + " Terminating thread");
 					Program.Log( "HTTP Proxy: Client " + clientSpec.ClientNumber + " Terminating thread");
-					return;
+					break;
 				}
 				Console.WriteLine( Program.TimeText + " HTTP Proxy: Client " + clientSpec.ClientNumber + " bytes read from client = " + bytesRead);
 				if (bytesRead > 0)
@@ -159,7 +161,7 @@ namespace HTTPProxy
 									if( setTokens.Length != 2)
 									{
 										// Ill-formed
-										return;
+										break;
 									}
 									String[] rangeTokens = setTokens[1].Trim().Split( new Char[] {','});
 									foreach( String rangeToken in rangeTokens)
@@ -167,13 +169,14 @@ namespace HTTPProxy
 										String[] rangeElements = rangeToken.Trim().Split( new Char[] {'-'});
 										try
 										{
-											if( rangeElements.Length == 2  &&  !String.IsNullOrWhiteSpace( rangeElements[1]))
+											if( rangeElements.Length == 2  &&  !String.IsNullOrWhiteSpace( rangeElements[0])  &&  !String.IsNullOrWhiteSpace( rangeElements[1]))
 											{
 												request.AddRange( setTokens[0], Int32.Parse( rangeElements[0].Trim()), Int32.Parse( rangeElements[1].Trim()));
 											}
 											else
 											{
-												request.AddRange( setTokens[0], Int32.Parse( rangeElements[0].Trim()));
+												// "500-" asks from 500 on, "-500" (negative) for the last 500
+												request.AddRange( setTokens[0], Int32.Parse( rangeToken.Trim().TrimEnd( '-')));
 											}
 										}
 										catch( Exception exception)
@@ -203,14 +206,17 @@ namespace HTTPProxy
 								Console.WriteLine( Program.TimeText + " HTTP Proxy: Client " + clientSpec.ClientNumber + " Adding " + request.ContentLength + " data bytes");
 								Program.Log( "HTTP Proxy: Client " + clientSpec.ClientNumber + " Adding " + request.ContentLength + " data bytes");
 								Byte[] requestBody = new Byte[request.ContentLength];
-								if (splitData.Length == 1 || String.IsNullOrWhiteSpace(splitData[1]))
+								Int32 bodyStart = Encoding.UTF8.GetByteCount(splitData[0]) + terminator.Length;
+								if (splitData.Length == 1 || bytesRead <= bodyStart)
 								{
-									networkStream.Read(requestBody, 0, requestBody.Length);
+									networkStream.ReadExactly(requestBody, 0, requestBody.Length);
 								}
 								else
 								{
-									// All data arrived with header
-									Array.Copy(Encoding.ASCII.GetBytes(splitData[1]), requestBody, requestBody.Length);
+									// Data arrived with header, the rest follows
+									Int32 bodyReceived = Math.Min(bytesRead - bodyStart, requestBody.Length);
+									Array.Copy(bytes, bodyStart, requestBody, 0, bodyReceived);
+									networkStream.ReadExactly(requestBody, bodyReceived, requestBody.Length - bodyReceived);
 								}
 								request.GetRequestStream().Write(requestBody, 0, requestBody.Length);
 							}
@@ -228,6 +234,7 @@ namespace HTTPProxy
 							{
 								processChunkedResponseData( responseStream, networkStream, clientSpec.ClientNumber);
 							}
+							response.Close();
 						}
 						catch( WebException webException)
 						{
@@ -246,6 +253,7 @@ namespace HTTPProxy
 								{
 									processChunkedResponseData( response.GetResponseStream(), networkStream, clientSpec.ClientNumber);
 								}
+								response.Close();
 							}
 							else if( webException.Status == WebExceptionStatus.Timeout)
 							{
@@ -478,7 +486,10 @@ namespace HTTPProxy
 		{
 			if (e.Error != null)
 			{
-				throw new InvalidOperationException("HTTP connection worker failed - see inner exception", e.Error);
+				// The worker's failure ends this client alone, not the proxy
+				Console.WriteLine( Program.TimeText + " HTTP Proxy: Client " + clientSpec.ClientNumber + " connection worker failed: " + e.Error.Message);
+				Program.Log( "HTTP Proxy: Client " + clientSpec.ClientNumber + " connection worker failed: " + e.Error.Message);
+				clientSpec.Client.Close();
 			}
 		}
 	}

@@ -96,11 +96,11 @@ namespace HTTPProxy.Tests
 			}
 			if( !response.SendChunked)
 			{
-				response.ContentLength64 = String.Concat( parts).Length;
+				response.ContentLength64 = Encoding.UTF8.GetByteCount( String.Concat( parts));
 			}
 			foreach( String part in parts)
 			{
-				Byte[] bytes = Encoding.ASCII.GetBytes( part);
+				Byte[] bytes = Encoding.UTF8.GetBytes( part);
 				response.OutputStream.Write( bytes, 0, bytes.Length);
 				response.OutputStream.Flush();
 			}
@@ -206,8 +206,20 @@ namespace HTTPProxy.Tests
 			Assert.StartsWith( "POST\n", body( post));
 			Assert.EndsWith( "\nhello=world", body( post));
 
+			// A body with a non-ASCII letter and a blank line, in two parts, the second one later
+			using( TcpClient client = new TcpClient( "127.0.0.1", proxyPort))
+			{
+				client.GetStream().ReadTimeout = 20000;
+				Byte[] first = Encoding.UTF8.GetBytes( "POST / HTTP/1.1\r\nActual-Destination: " + destination + "echo\r\nContent-Length: 16\r\n\r\ncafé\r\n");
+				client.GetStream().Write( first, 0, first.Length);
+				Thread.Sleep( 500);
+				String answer = exchange( client.GetStream(), "\r\nau lait");
+				Assert.EndsWith( "\n" + Encoding.Latin1.GetString( Encoding.UTF8.GetBytes( "café\r\n\r\nau lait")), body( answer));
+			}
+
 			Assert.Contains( "\nRange: bytes=0-9\n", body( get( destination + "echo", "Range: bytes=0-9\r\n")));
 			Assert.Contains( "\nRange: bytes=500-\n", body( get( destination + "echo", "Range: bytes=500-\r\n")));
+			Assert.Contains( "\nRange: bytes=-500\n", body( get( destination + "echo", "Range: bytes=-500\r\n")));
 		}
 
 		[Fact]
@@ -241,6 +253,15 @@ namespace HTTPProxy.Tests
 			Assert.StartsWith( "HTTP/1.0 502 Bad Gateway\r\n", get( "http://127.0.0.1:" + FreePort() + "/"));
 			Assert.StartsWith( "HTTP/1.0 408 Request Timeout\r\n", get( destination + "slow", "Proxy-Timeout: 500\r\n"));
 			Assert.StartsWith( "HTTP/1.0 500 Internal Server Error\r\n", get( destination + "echo", "Content-Length: 5\r\n\r\nhello"));
+
+			// A header line without ": " ends that client's connection, and the proxy goes on
+			using( TcpClient client = new TcpClient( "127.0.0.1", proxyPort))
+			{
+				client.GetStream().ReadTimeout = 20000;
+				Byte[] request = Encoding.ASCII.GetBytes( "GET / HTTP/1.1\r\nActual-Destination: " + destination + "echo\r\nNoSeparator\r\n\r\n");
+				client.GetStream().Write( request, 0, request.Length);
+				Assert.Equal( -1, client.GetStream().ReadByte());
+			}
 
 			// An https destination whose certificate is self-signed
 			TcpListener tlsListener = new TcpListener( IPAddress.Loopback, 0);
