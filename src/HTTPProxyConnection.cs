@@ -331,8 +331,7 @@ namespace HTTPProxy
 			}
 			else
 			{
-				String errorLine = "HTTP/1.0 " + errorResponse;
-				respondData.Add( Encoding.ASCII.GetBytes( errorLine));
+				respondData.Add( Encoding.ASCII.GetBytes( "HTTP/1.0 " + errorResponse));
 			}
 
 			Boolean isChunked = false;
@@ -340,8 +339,7 @@ namespace HTTPProxy
 			foreach(String header in response.Headers.AllKeys)
 			{
 				Program.Log( "HTTP Proxy: Client " + clientNumber + " Header: " + header + " value: " + headerValueForLog( header, response.Headers[header]));
-				var fullHeader = header + ": " + response.Headers[header];
-				respondData.Add( Encoding.ASCII.GetBytes( fullHeader));
+				respondData.Add( Encoding.ASCII.GetBytes( header + ": " + response.Headers[header]));
 
 				if( header.ToUpperInvariant().Trim() == "TRANSFER-ENCODING"  &&  response.Headers[header].ToUpperInvariant().Trim() == "CHUNKED")
 				{
@@ -448,7 +446,7 @@ namespace HTTPProxy
 			Byte[] byteHTTPVersion = Encoding.ASCII.GetBytes( "HTTP/1.0 ");
 			Byte[] byteErrorCode = Encoding.ASCII.GetBytes( errorCode);
 			Byte[] byteContentLength = Encoding.ASCII.GetBytes( "Content-Length: " + errorMessage.Length);
-			Byte[] byteContentType = Encoding.ASCII.GetBytes( "Content-Type: text/html"); ;
+			Byte[] byteContentType = Encoding.ASCII.GetBytes( "Content-Type: text/html");
 			Byte[] byteErrorMessage = Encoding.ASCII.GetBytes( errorMessage);
 			Byte[] byteDelimiter = new Byte[] { 0x0D, 0x0A};
 			Byte[] bytes = new Byte[byteHTTPVersion.Length + byteErrorCode.Length + byteDelimiter.Length + byteContentLength.Length + byteDelimiter.Length
