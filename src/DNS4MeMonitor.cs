@@ -151,11 +151,11 @@ namespace HTTPProxy
 				request.Timeout = 30000;
 				response = request.GetResponse();
 
-				String address = new StreamReader(response.GetResponseStream()).ReadToEnd();
+				String pageText = new StreamReader(response.GetResponseStream()).ReadToEnd();
 				String leadin = "Current IP Address: ";
 				String terminator = "</body>";
 
-				Int32 leadinIndex = address.IndexOf( leadin);
+				Int32 leadinIndex = pageText.IndexOf( leadin);
 				if( leadinIndex == -1)
 				{
 					Console.WriteLine( Program.TimeText + " DNS Monitor: IP check leadin not found");
@@ -164,7 +164,7 @@ namespace HTTPProxy
 				}
 				leadinIndex += leadin.Length;
 
-				Int32 terminatorIndex = address.IndexOf( terminator, leadinIndex);
+				Int32 terminatorIndex = pageText.IndexOf( terminator, leadinIndex);
 				if(terminatorIndex == -1)
 				{
 					Console.WriteLine( Program.TimeText + " DNS Monitor: IP check terminator not found");
@@ -172,7 +172,7 @@ namespace HTTPProxy
 					return null;
 				}
 
-				return address.Substring( leadinIndex, terminatorIndex - leadinIndex);
+				return pageText.Substring( leadinIndex, terminatorIndex - leadinIndex);
 			}
 			catch(Exception e)
 			{

@@ -95,8 +95,8 @@ namespace HTTPProxy
 						HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(new Uri(destination.Split(new String[] { ": " }, StringSplitOptions.None)[1].Trim()));
 						request.AllowAutoRedirect = false;
 
-						String[] methodString = headers[0].Split(new Char[] { ' ' });
-						request.Method = methodString[0];
+						String[] requestLineTokens = headers[0].Split(new Char[] { ' ' });
+						request.Method = requestLineTokens[0];
 						for (Int32 i = 1; i < headers.Length; i++)
 						{
 							String header = headers[i];
