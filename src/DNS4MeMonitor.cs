@@ -75,7 +75,7 @@ namespace HTTPProxy
 
 			do
 			{
-				System.Threading.Thread.Sleep(10000);
+				Thread.Sleep(10000);
 				updateZone();
 				updateHostsFile();
 			}
